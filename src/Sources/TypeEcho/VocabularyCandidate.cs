@@ -1,0 +1,18 @@
+namespace TypeEcho.Windows;
+
+public enum CandidateReason
+{
+    HasKeyPhrase,
+    HasSemanticIntent,
+    ReusablePhrase,
+    CrossLanguageExpression,
+    ConciseExpression,
+}
+
+public enum CandidateState
+{
+    Detected,
+    Suggested,
+    Dismissed,
+    Promoted,
+}

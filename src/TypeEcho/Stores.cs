@@ -1,0 +1,47 @@
+using System;
+using System.IO;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+using System.Security.Cryptography;
+
+namespace TypeEcho.Windows;
+
+internal static class AtomicFile
+{
+    public static void WriteText(string path, string contents)
+    {
+        var temporaryPath = path + ".tmp";
+        File.WriteAllText(temporaryPath, contents);
+        File.Move(temporaryPath, path, overwrite: true);
+    }
+}
+
+internal static class StoreJson
+{
+    public static readonly JsonSerializerOptions Options = Create();
+
+    private static JsonSerializerOptions Create()
+    {
+        var options = new JsonSerializerOptions();
+        options.Converters.Add(new JsonStringEnumConverter(JsonNamingPolicy.CamelCase, allowIntegerValues: true));
+        options.Converters.Add(new JsonDateConverter());
+        return options;
+    }
+}
+
+internal sealed class JsonDateConverter : JsonConverter<DateTime>
+{
+    private static readonly DateTime AppleEpoch = new(2001, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+    public override DateTime Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)
+    {
+        if (reader.TokenType == JsonTokenType.Number && reader.TryGetDouble(out var seconds))
+            return AppleEpoch.AddSeconds(seconds);
+        if (reader.TokenType == JsonTokenType.String && DateTime.TryParse(reader.GetString(),
+                System.Globalization.CultureInfo.InvariantCulture,
+                System.Globalization.DateTimeStyles.AllowWhiteSpaces | System.Globalization.DateTimeStyles.RoundtripKind, out var date))
+            return date;
+        return DateTime.UtcNow;
+    }
+    public override void Write(Utf8JsonWriter writer, DateTime value, JsonSerializerOptions options)
+        => writer.WriteStringValue(value.ToUniversalTime().ToString("o", System.Globalization.CultureInfo.InvariantCulture));
+}

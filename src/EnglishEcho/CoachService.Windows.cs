@@ -496,3 +496,19 @@ Sentence: {{text}}
     private static string TextPrefix(string value, int count) =>
         TextLength(value) <= count ? value : new System.Globalization.StringInfo(value).SubstringByTextElements(0, count);
 }
+
+public sealed class CoachResult
+{
+    public string Natural { get; set; } = "";
+    public string Simple { get; set; } = "";
+    public string Tip { get; set; } = "";
+    public bool IsSuccess { get; set; } = true;
+    public string Topic { get; set; } = "";
+    public string SemanticIntent { get; set; } = "";
+    public string KeyPhrase { get; set; } = "";
+    public string Scenario { get; set; } = "";
+    public List<WordNote> WordNotes { get; set; } = new();
+    public string SourceLanguage { get; set; } = "zh-Hans";
+    public string TargetLanguage { get; set; } = "en";
+    public string Mode { get; set; } = "natural";
+}

@@ -54,3 +54,12 @@ public sealed class Expression
         if (Starred && Item is null) { Candidate.State = CandidateState.Promoted; Item = LearningItem.Promote(Event, Candidate); }
     }
 }
+
+public sealed class WordNote
+{
+    [JsonPropertyName("word")] public string Word { get; set; } = "";
+    [JsonPropertyName("pronunciation")] public string Pronunciation { get; set; } = "";
+    [JsonPropertyName("translation")] public string Translation { get; set; } = "";
+    [JsonPropertyName("pos")] public string Pos { get; set; } = "";
+    [JsonPropertyName("role")] public string Role { get; set; } = "";
+}

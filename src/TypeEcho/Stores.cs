@@ -16,6 +16,33 @@ internal static class AtomicFile
     }
 }
 
+/// <summary>The API key, kept out of config.json and encrypted for the current Windows user (DPAPI).</summary>
+internal static class ApiKeyStore
+{
+    private static string KeyPath => Path.Combine(Config.SupportDir, "api_key.dat");
+
+    public static string Read()
+    {
+        try
+        {
+            var bytes = ProtectedData.Unprotect(File.ReadAllBytes(KeyPath), null, DataProtectionScope.CurrentUser);
+            return System.Text.Encoding.UTF8.GetString(bytes);
+        }
+        catch { return ""; }
+    }
+
+    public static void Write(string key)
+    {
+        try
+        {
+            if (key.Length == 0) { File.Delete(KeyPath); return; }
+            var bytes = ProtectedData.Protect(System.Text.Encoding.UTF8.GetBytes(key), null, DataProtectionScope.CurrentUser);
+            File.WriteAllBytes(KeyPath, bytes);
+        }
+        catch { }
+    }
+}
+
 internal static class StoreJson
 {
     public static readonly JsonSerializerOptions Options = Create();

@@ -15,4 +15,7 @@ public enum CandidateState
     Suggested,
     Dismissed,
     Promoted,
+    Worthy,
+    Collected,
+    Optional,
 }

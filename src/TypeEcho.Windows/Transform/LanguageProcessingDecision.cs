@@ -43,7 +43,7 @@ public static class InputTextPreprocessor
         @"[a-z]+(?:['’""“”][a-z]+)+(?=[㐀-䶿一-鿿])",
         RegexOptions.IgnoreCase | RegexOptions.Compiled);
     private static readonly Regex HanSandwichPinyinRegex = new(
-        @"[一-鿿][ \t]+[A-Za-z]+(?:['’""“”][A-Za-z]+)+$",
+        @"(?<=[一-鿿])[ \t]+[A-Za-z]+(?:['’""“”][A-Za-z]+)+$",
         RegexOptions.IgnoreCase | RegexOptions.Compiled);
     private static readonly Regex MultiSpaceRegex = new(@"[ \t]{2,}", RegexOptions.Compiled);
 

@@ -334,6 +334,13 @@ public partial class OverlayWindow : Window
         if (IsVisible && Config.Shared.AutoHideSeconds > 0) RestartHideTimer(Config.Shared.AutoHideSeconds);
     }
 
+    private static T? FindAncestor<T>(DependencyObject? current) where T : DependencyObject
+    {
+        while (current != null && current is not T)
+            current = current is Visual ? VisualTreeHelper.GetParent(current) : LogicalTreeHelper.GetParent(current);
+        return current as T;
+    }
+
     private void ResizeHandle_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
     {
         _resizing = true;

@@ -8,6 +8,7 @@ public partial class App : Application
     private CoachService _coach = null!;
     private OverlayWindow _overlay = null!;
     private TrayIcon _tray = null!;
+    private KeyboardCapture _capture = null!;
     private Expression? _lastEntry;
     private bool _paused;
 
@@ -18,6 +19,7 @@ public partial class App : Application
         _coach = new CoachService(Config.Shared);
         _overlay = new OverlayWindow();
         _tray = new TrayIcon();
+        _capture = new KeyboardCapture(HandleTypedText);
 
         _tray.PauseToggleRequested += () => { _paused = !_paused; _tray.SetPaused(_paused); };
         _tray.ReplayRequested += Speaker.Replay;
@@ -32,7 +34,7 @@ public partial class App : Application
     }
 
     /// <summary>Handles a finished line of typed text.</summary>
-    public async void HandleTypedText(string typed)
+    private async void HandleTypedText(string typed)
     {
         if (_paused) return;
         var text = InputTextPreprocessor.Prepare(typed);
@@ -97,6 +99,7 @@ public partial class App : Application
     private void Quit()
     {
         Config.Shared.Flush();
+        _capture.Dispose();
         _tray.Dispose();
         Shutdown();
     }

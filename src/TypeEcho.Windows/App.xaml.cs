@@ -9,6 +9,7 @@ public partial class App : Application
     private OverlayWindow _overlay = null!;
     private TrayIcon _tray = null!;
     private KeyboardCapture _capture = null!;
+    private SettingsWindow? _settings;
     private Expression? _lastEntry;
     private bool _paused;
 
@@ -26,6 +27,7 @@ public partial class App : Application
         _tray.OpenLibraryRequested += OpenLibrary;
         _tray.ShowOverlayRequested += _overlay.Reshow;
         _tray.ResetOverlayRequested += _overlay.ResetPosition;
+        _tray.SettingsRequested += OpenSettings;
         _tray.QuitRequested += Quit;
         _overlay.OnStar += ToggleStar;
         _overlay.OnRephrase += Rephrase;
@@ -82,6 +84,17 @@ public partial class App : Application
         }
         _overlay.ApplyRephrase(result.Natural, result.Tip);
         Speaker.SpeakIfAuto(result.Natural, Config.Shared.SpeechMode, shown.Result.TargetLanguage);
+    }
+
+    private void OpenSettings()
+    {
+        if (_settings == null)
+        {
+            _settings = new SettingsWindow(_coach, _overlay);
+            _settings.Closed += (_, _) => _settings = null;
+            _settings.Show();
+        }
+        _settings.Activate();
     }
 
     private static void OpenLibrary()

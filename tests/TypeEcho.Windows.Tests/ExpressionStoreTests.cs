@@ -96,9 +96,8 @@ public class ExpressionStoreTests
         Assert.Equal(now, memory.LastUsedAt);
         Assert.Equal(now.AddDays(7), memory.NextRecallAt);
 
-        var item = memory;
-        item.Mastery = 0.5;
-        ExpressionStore.UpdateLearningItem(item);
+        memory.Mastery = 0.5;
+        ExpressionStore.UpdateLearningItem(memory);
         Assert.Equal(0.5, Stored(entry.Id).Item!.Mastery);
     }
 

@@ -202,7 +202,7 @@ Sentence: {{text}}
                 .GetString() ?? "";
             return Parse(content, fallback, sourceLanguage, targetLanguage, mode);
         }
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or OperationCanceledException or JsonException or IndexOutOfRangeException)
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or OperationCanceledException or JsonException or IndexOutOfRangeException or KeyNotFoundException or InvalidOperationException)
         {
             ApiLog.LogException(uri, bodyJson, ex);
             return Failure(L10n.F("网络请求失败，请检查连接或 API 地址", new object?[] { ex.Message }));
@@ -301,7 +301,7 @@ Sentence: {{text}}
             var status2 = ids.Count == 0 ? L10n.T("服务器没有可用模型") : L10n.F("获取到 {0} 个模型", ids.Count);
             return (ids, status2);
         }
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or OperationCanceledException or JsonException)
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or OperationCanceledException or JsonException or InvalidOperationException)
         {
             return (Array.Empty<string>(), L10n.F("获取失败：{0}", ex.Message));
         }

@@ -158,9 +158,10 @@ public sealed class Config
                 => el.TryGetProperty(key, out var v) && v.ValueKind == JsonValueKind.Number && v.TryGetDouble(out var n) ? n : null;
 
             if (Str(root, "api_base") is { } apiBase) _apiBase = apiBase;
-            if (_apiBase.Equals("https://typeecho-proxy.legacy.example/v1", StringComparison.OrdinalIgnoreCase))
+            var legacyApiBase = _apiBase.Equals("https://typeecho-proxy.legacy.example/v1", StringComparison.OrdinalIgnoreCase);
+            if (legacyApiBase)
             {
-                _apiBase = BuiltinApiBase; SaveNow();
+                _apiBase = BuiltinApiBase;
             }
             if (_apiKey.Length == 0 && Str(root, "api_key") is { Length: > 0 } apiKey)
             {
@@ -208,7 +209,7 @@ public sealed class Config
                     if (p.Value.ValueKind == JsonValueKind.String) d[p.Name] = p.Value.GetString()!;
                 _compatApps = d;
             }
-            if (root.TryGetProperty("api_key", out _)) SaveNow();
+            if (legacyApiBase || root.TryGetProperty("api_key", out _)) SaveNow();
 
             if (_apiBase.TrimEnd('/').Equals(BuiltinApiBase, StringComparison.OrdinalIgnoreCase) &&
                 Array.IndexOf(BuiltinModels, _model) < 0)
@@ -253,11 +254,14 @@ public sealed class Config
             ["compat_apps"] = CompatApps,
             ["_comment"] = "建议在菜单栏 TypeEcho → 设置 中修改，改动即时生效。支持任何 OpenAI 兼容接口。"
         };
-        try
+        lock (_gate)
         {
-            var json = JsonSerializer.Serialize(dict, new JsonSerializerOptions { WriteIndented = true });
-            AtomicFile.WriteText(ConfigPath, json);
+            try
+            {
+                var json = JsonSerializer.Serialize(dict, new JsonSerializerOptions { WriteIndented = true });
+                AtomicFile.WriteText(ConfigPath, json);
+            }
+            catch { }
         }
-        catch { }
     }
 }

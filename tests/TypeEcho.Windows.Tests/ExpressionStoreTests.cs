@@ -139,6 +139,9 @@ public class ExpressionStoreTests
         var legacy = Path.Combine(Config.SupportDir, "表达库.md");
         File.WriteAllText(legacy, $"""
             # 表达库
+            ## 2020-03-01
+            - `09:00` 好久不见
+              - 🇺🇸 Long time no see.
             ## {DateTime.Now:yyyy-MM-dd}
             - `10:00` 今天就到这里吧
               - 🇺🇸 Let's call it a day.
@@ -149,7 +152,9 @@ public class ExpressionStoreTests
 
         ExpressionStore.MigrateIfNeeded();
 
-        var entry = Assert.Single(ExpressionStore.All());
+        var all = ExpressionStore.All();
+        Assert.Equal(new[] { "Long time no see.", "Let's call it a day." }, all.Select(e => e.Natural));
+        var entry = all[1];
         Assert.Equal(("今天就到这里吧", "Let's call it a day.", "Let's stop here.", "call it a day = 收工"),
             (entry.Raw, entry.Natural, entry.Simple, entry.Tip));
         Assert.False(File.Exists(legacy));

@@ -42,6 +42,7 @@ public static class ExpressionStore
 
         var entries = new List<Expression>();
         var date = DateTime.UtcNow;
+        var retainedFrom = date.AddDays(-7); // older sections start All()'s retention window now, or it would purge them at once
         foreach (var raw in text.Split('\n'))
         {
             var line = raw.TrimEnd('\r');
@@ -60,7 +61,7 @@ public static class ExpressionStore
                     {
                         var naturalText = line.Substring(close + 2).Trim();
                         if (naturalText.Length == 0) continue;
-                        entries.Add(new Expression(Guid.NewGuid(), naturalText, "", "", "", "", false, date,
+                        entries.Add(new Expression(Guid.NewGuid(), naturalText, "", "", "", "", false, date > retainedFrom ? date : DateTime.UtcNow,
                             "zh-Hans", "en", "natural"));
                         continue;
                     }
@@ -332,7 +333,7 @@ public static class ExpressionStore
     /// </summary>
     public static Expression? LastEntry()
     {
-        var last = All().LastOrDefault();
+        var last = All().LastOrDefault(e => e.Natural.Length > 0);
         return last != null && last.Natural.Length > 0 ? last : null;
     }
 

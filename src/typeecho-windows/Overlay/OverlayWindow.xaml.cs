@@ -139,7 +139,7 @@ public partial class OverlayWindow : Window
             _isRephrasing = false;
             _natural = Capped(natural, 220);
             _wordNotes = [];
-            if (tip.Length > 0) _tip = Capped(tip, 140);
+            if (tip.Length > 0) _tip = Capped(tip, 3000);
             if (LastContent is var (raw, result))
             {
                 result.Natural = natural;

@@ -18,6 +18,7 @@ public static class Speaker
     private static readonly Queue<string> PendingChunks = [];
 
     private static object? _voice;
+    private static string? _voiceLanguage;
     private static Wpf.Media.MediaPlayer? _player;
     private static int _playGen;
 
@@ -88,12 +89,13 @@ public static class Speaker
     {
         lock (Gate)
         {
-            if (_voice != null) return _voice;
+            if (_voice != null && _voiceLanguage == LastLanguage) return _voice;
             var type = Type.GetTypeFromProgID("SAPI.SpVoice");
             if (type == null) return null;
-            var v = Activator.CreateInstance(type);
+            var v = _voice ?? Activator.CreateInstance(type);
             SelectVoice(v!);
             _voice = v;
+            _voiceLanguage = LastLanguage;
             return v;
         }
     }
@@ -157,7 +159,7 @@ public static class Speaker
         {
             byte[] data;
             try { data = await Http.GetByteArrayAsync(url).ConfigureAwait(false); }
-            catch { FallbackToSystem(generation); return; }
+            catch { FallbackToSystem(generation, text); return; }
             if (data.Length == 0 || generation != Volatile.Read(ref _playGen)) return;
 
             string path;
@@ -166,21 +168,22 @@ public static class Speaker
                 path = Path.Combine(Path.GetTempPath(), $"typeecho_tts_{Guid.NewGuid():N}.mp3");
                 File.WriteAllBytes(path, data);
             }
-            catch { FallbackToSystem(generation); return; }
+            catch { FallbackToSystem(generation, text); return; }
 
             var dispatcher = Application.Current?.Dispatcher;
-            if (dispatcher == null) { FallbackToSystem(generation); return; }
+            if (dispatcher == null) { FallbackToSystem(generation, text); return; }
             dispatcher.BeginInvoke(() =>
             {
                 if (generation != Volatile.Read(ref _playGen)) return;
                 try
                 {
+                    if (_player != null) { _player.MediaEnded -= OnMediaEnded; _player.Close(); }
                     _player = new Wpf.Media.MediaPlayer();
                     _player.MediaEnded += OnMediaEnded;
                     _player.Open(new Uri(path));
                     _player.Play();
                 }
-                catch { FallbackToSystem(generation); }
+                catch { FallbackToSystem(generation, text); }
             });
         });
     }
@@ -195,10 +198,11 @@ public static class Speaker
         if (next != null) PlayGoogleChunk(next, Volatile.Read(ref _playGen));
     }
 
-    private static void FallbackToSystem(int generation)
+    private static void FallbackToSystem(int generation, string chunk)
     {
         if (generation != Volatile.Read(ref _playGen)) return;
-        var text = LastText;
+        string text; // the failed chunk and those after it, not the chunks already played
+        lock (Gate) { text = chunk + string.Concat(PendingChunks); PendingChunks.Clear(); }
         if (text.Length > 0) _ = Task.Run(() => SpeakSystem(text));
     }
 

@@ -333,8 +333,7 @@ public static class ExpressionStore
     /// </summary>
     public static Expression? LastEntry()
     {
-        var last = All().LastOrDefault(e => e.Natural.Length > 0);
-        return last != null && last.Natural.Length > 0 ? last : null;
+        return All().LastOrDefault(e => e.Natural.Length > 0);
     }
 
     private static void Save(List<Expression> list)

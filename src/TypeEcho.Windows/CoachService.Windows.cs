@@ -246,8 +246,8 @@ Sentence: {{text}}
 
     public async Task<(IReadOnlyList<string> Ids, string Status)> FetchModelsAsync()
     {
-        var base_ = _config.ApiBase.Trim();
-        var stripped = base_.EndsWith("/", StringComparison.Ordinal) ? base_[..^1] : base_;
+        var apiBase = _config.ApiBase.Trim();
+        var stripped = apiBase.EndsWith("/", StringComparison.Ordinal) ? apiBase[..^1] : apiBase;
         var ending = "/chat/completions";
         if (stripped.EndsWith(ending, StringComparison.Ordinal))
         {
@@ -298,8 +298,8 @@ Sentence: {{text}}
                     }
                 }
             }
-            var status2 = ids.Count == 0 ? L10n.T("服务器没有可用模型") : L10n.F("获取到 {0} 个模型", ids.Count);
-            return (ids, status2);
+            var statusText = ids.Count == 0 ? L10n.T("服务器没有可用模型") : L10n.F("获取到 {0} 个模型", ids.Count);
+            return (ids, statusText);
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or OperationCanceledException or JsonException or InvalidOperationException)
         {

@@ -53,8 +53,8 @@ public partial class OverlayWindow : Window
         ["cyan"] = new() { Natural = Color.FromRgb(0x59, 0xD9, 0xFF), Simple = Color.FromRgb(0x80, 0xF2, 0xD9), Tip = Color.FromRgb(0x99, 0xB3, 0xFF) },
         ["pink"] = new() { Natural = Color.FromRgb(0xFF, 0x99, 0xBF), Simple = Color.FromRgb(0xFF, 0xBF, 0x99), Tip = Color.FromRgb(0xE6, 0xB3, 0xF2) },
     };
-    private static readonly Color PaletteExtra1 = Color.FromRgb(0xFF, 0x9E, 0xB8);
-    private static readonly Color PaletteExtra2 = Color.FromRgb(0xB8, 0xE6, 0x8C);
+    private static readonly Color PaletteRose = Color.FromRgb(0xFF, 0x9E, 0xB8);
+    private static readonly Color PaletteGreen = Color.FromRgb(0xB8, 0xE6, 0x8C);
     private static readonly SolidColorBrush WhiteBrush = Frozen(Colors.White);
     private static readonly SolidColorBrush GrayBrush = Frozen(Color.FromRgb(0xAA, 0xAA, 0xAA));
     private static readonly SolidColorBrush StarBrush = Frozen(Color.FromRgb(0xFF, 0xD6, 0x0A));
@@ -233,7 +233,7 @@ public partial class OverlayWindow : Window
 
     private UIElement BuildBreakdown()
     {
-        Color[] palette = [_theme.Natural, _theme.Simple, _theme.Tip, PaletteExtra1, PaletteExtra2];
+        Color[] palette = [_theme.Natural, _theme.Simple, _theme.Tip, PaletteRose, PaletteGreen];
         var groups = new List<(string Role, List<WordNote> Notes)>();
         foreach (var note in _wordNotes)
         {
@@ -284,7 +284,7 @@ public partial class OverlayWindow : Window
     {
         var tokens = _natural.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries);
         var flow = new WrapPanel();
-        var nat = Frozen(_theme.Natural);
+        var naturalBrush = Frozen(_theme.Natural);
         for (int i = 0; i < tokens.Length; i++)
         {
             var token = tokens[i];
@@ -293,7 +293,7 @@ public partial class OverlayWindow : Window
             var button = new Button
             {
                 Template = (ControlTemplate)FindResource("PlainButtonTemplate"), Cursor = Cursors.Hand, Margin = new Thickness(0, 0, 6, 4),
-                Content = new TextBlock { Text = token, FontSize = 17, FontWeight = FontWeights.SemiBold, Foreground = nat },
+                Content = new TextBlock { Text = token, FontSize = 17, FontWeight = FontWeights.SemiBold, Foreground = naturalBrush },
                 ToolTip = WordHelp(note),
             };
             button.Click += (_, _) => SpeakWord(word);

@@ -88,8 +88,8 @@ public static class ExpressionStore
 
     private static string ValueAfterMarker(string line, string marker)
     {
-        var range = line.IndexOf(marker, StringComparison.Ordinal);
-        return range >= 0 ? line.Substring(range + marker.Length).Trim() : "";
+        var index = line.IndexOf(marker, StringComparison.Ordinal);
+        return index >= 0 ? line.Substring(index + marker.Length).Trim() : "";
     }
 
     public static List<Expression> All()

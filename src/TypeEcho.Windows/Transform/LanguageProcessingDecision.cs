@@ -6,10 +6,10 @@ namespace TypeEcho.Windows;
 /// <summary>A detected language with its confidence.</summary>
 public readonly struct LanguageDetection
 {
-    public string Language { get; }
+    public string? Language { get; }
     public double Confidence { get; }
 
-    public LanguageDetection(string language, double confidence)
+    public LanguageDetection(string? language, double confidence)
     {
         Language = language;
         Confidence = confidence;

@@ -190,8 +190,7 @@ Sentence: {{text}}
             }
             if (!(status >= 200 && status <= 299))
             {
-                var hint = HttpErrorHint(status, bytes);
-                return Failure(hint);
+                return Failure(HttpErrorHint(status, bytes));
             }
 
             using var document = JsonDocument.Parse(bytes);
@@ -205,7 +204,7 @@ Sentence: {{text}}
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or OperationCanceledException or JsonException or IndexOutOfRangeException or KeyNotFoundException or InvalidOperationException)
         {
             ApiLog.LogException(uri, bodyJson, ex);
-            return Failure(L10n.F("网络请求失败，请检查连接或 API 地址", new object?[] { ex.Message }));
+            return Failure(L10n.F("网络请求失败，请检查连接或 API 地址", ex.Message));
         }
 
         CoachResult Failure(string hint) =>

@@ -11,7 +11,7 @@ public sealed class Config
 {
     public const string BuiltinApiBase = "https://te.service.example/v1";
     public const string BuiltinModel = "Qwen/Qwen3-8B";
-    public static readonly string[] BuiltinModels = { "Qwen/Qwen3-8B", "THUDM/GLM-4-9B-0414" };
+    public static readonly string[] BuiltinModels = { BuiltinModel, "THUDM/GLM-4-9B-0414" };
     private static readonly Lazy<Config> SharedInstance = new(() => new Config());
     public static Config Shared => SharedInstance.Value;
     public static string SupportDir { get; } = CreateSupportDir();

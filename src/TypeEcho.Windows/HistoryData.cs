@@ -38,7 +38,7 @@ public sealed class Expression
         if (starred && Item is null) { Candidate.State = CandidateState.Promoted; Item = LearningItem.Promote(Event, Candidate); }
     }
 
-    [System.Text.Json.Serialization.JsonIgnore]
+    [JsonIgnore]
     public ExpressionEvent Event => new()
     {
         Id = Id, SourceText = Raw, SourceLanguage = SourceLanguage,

@@ -5,7 +5,6 @@ using System.Net.Http;
 using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Media;
-using Wpf = System.Windows;
 
 /// <summary>Text-to-speech via Windows SAPI or Google (MediaPlayer).</summary>
 public static class Speaker
@@ -19,7 +18,7 @@ public static class Speaker
 
     private static object? _voice;
     private static string? _voiceLanguage;
-    private static Wpf.Media.MediaPlayer? _player;
+    private static MediaPlayer? _player;
     private static int _playGen;
 
     public static string LastText { get; private set; } = "";
@@ -178,7 +177,7 @@ public static class Speaker
                 try
                 {
                     if (_player != null) { _player.MediaEnded -= OnMediaEnded; _player.Close(); }
-                    _player = new Wpf.Media.MediaPlayer();
+                    _player = new MediaPlayer();
                     _player.MediaEnded += OnMediaEnded;
                     _player.Open(new Uri(path));
                     _player.Play();

@@ -212,11 +212,11 @@ public static class ExpressionStore
         {
             item.Candidate.State = CandidateState.Promoted;
             var evidence = item.Event;
-            var matching = all.FirstOrDefault(e => e.Id != id && e.Item != null && e.Item!.Matches(item.Candidate));
+            var matching = all.FirstOrDefault(e => e.Id != id && e.Item != null && e.Item.Matches(item.Candidate));
             var existingMemory = matching?.Item;
             if (existingMemory != null)
             {
-                existingMemory.Absorb(evidence!, item.Candidate);
+                existingMemory.Absorb(evidence, item.Candidate);
                 var memoryId = existingMemory.Id;
                 foreach (var sibling in all.Where(e => e.Item is { } memory && memory.Id == memoryId))
                     sibling.Item = existingMemory;
@@ -225,7 +225,7 @@ public static class ExpressionStore
             else if (item.Item == null)
             {
                 // Promote only this exact source example into the reusable learning card.
-                item.Item = LearningItem.Promote(evidence!, item.Candidate);
+                item.Item = LearningItem.Promote(evidence, item.Candidate);
             }
         }
         else
